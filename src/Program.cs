@@ -184,5 +184,5 @@ internal sealed class Meter : Control
     public float Level { set { level = value; Invalidate(); } }
     float level;
     public Meter() => DoubleBuffered = true;
-    protected override void OnPaint(PaintEventArgs e) { e.Graphics.Clear(Color.FromArgb(36, 36, 36)); using var fill = new SolidBrush(Color.FromArgb(200, 200, 196)); e.Graphics.FillRectangle(fill, 0, 0, Width * Math.Clamp(level, 0, 1), Height); }
+    protected override void OnPaint(PaintEventArgs e) { e.Graphics.Clear(Color.FromArgb(36, 36, 36)); using var fill = new SolidBrush(Color.FromArgb(200, 200, 196)); e.Graphics.FillRectangle(fill, 0, 0, Width * Math.Min(Math.Max(level, 0), 1), Height); }
 }
