@@ -1,8 +1,7 @@
 /*
- * Loads the chosen JACK client library, registers 16 output ports and plays into them what the web
- * app streams over one WebSocket session on loopback port 7373: first its sample rate as text, then
- * binary messages of interleaved little-endian float32 frames, 16 channels a frame. Frames are
- * resampled linearly to JACK's rate into a fixed ring that the process callback drains.
+ * Plays on 16 JACK output ports what the web app streams over one WebSocket session on loopback port
+ * 7373: its sample rate as text, then messages of interleaved float32 frames of 16 channels, which
+ * are resampled linearly to JACK's rate into a ring that the process callback drains.
  */
 using System.Net;
 using System.Net.Sockets;
@@ -10,7 +9,6 @@ using System.Net.WebSockets;
 using System.Runtime.InteropServices;
 using System.Security.Cryptography;
 using System.Text;
-using System.Text.RegularExpressions;
 using static System.Runtime.InteropServices.CallingConvention;
 
 namespace Phototon;
@@ -21,7 +19,7 @@ internal sealed class BridgeServer(string library)
     [UnmanagedFunctionPointer(Cdecl)] delegate IntPtr ClientOpen(string name, int options, out int status);
     [UnmanagedFunctionPointer(Cdecl)] delegate IntPtr PortRegister(IntPtr client, string name, string type, UIntPtr flags, UIntPtr bufferSize);
     [UnmanagedFunctionPointer(Cdecl)] delegate int SetCallback(IntPtr client, Delegate callback, IntPtr arg);
-    // jack_activate(client) and friends, and the xrun callback(arg): one pointer in, an int out.
+    // jack_activate(client) and the like, and the xrun callback(arg).
     [UnmanagedFunctionPointer(Cdecl)] delegate int Call(IntPtr pointer);
     [UnmanagedFunctionPointer(Cdecl)] delegate IntPtr GetBuffer(IntPtr port, uint nframes);
     [UnmanagedFunctionPointer(Cdecl)] delegate int ProcessCallback(uint nframes, IntPtr arg);
@@ -33,7 +31,6 @@ internal sealed class BridgeServer(string library)
 
     IntPtr handle, client;
     readonly IntPtr[] ports = new IntPtr[Channels];
-    Call? deactivate, close;
     GetBuffer? getBuffer;
     // The callbacks stay referenced while the JACK client may call them.
     ProcessCallback? process;
@@ -42,7 +39,7 @@ internal sealed class BridgeServer(string library)
     TcpClient? session;
     Task? loop;
     uint outputRate;
-    // count frames from head on in the ring; position and last carry the resampler across messages.
+    // The ring holds count frames from head on; position and last carry the resampler on.
     readonly float[] ring = new float[Capacity * Channels], last = new float[Channels];
     float[] peaks = new float[Channels], scratch = [];
     int head, count;
@@ -56,7 +53,6 @@ internal sealed class BridgeServer(string library)
     {
         handle = Windows ? LoadLibrary(library) : dlopen(library, 2);
         if (handle == IntPtr.Zero) throw new Exception("JACK LIBRARY COULD NOT BE LOADED");
-        deactivate = Function<Call>("jack_deactivate"); close = Function<Call>("jack_client_close");
         getBuffer = Function<GetBuffer>("jack_port_get_buffer");
         client = Function<ClientOpen>("jack_client_open")("Phototon Bridge", 1, out _);
         if (client == IntPtr.Zero) throw new Exception("JACK SERVER IS NOT RUNNING");
@@ -97,9 +93,8 @@ internal sealed class BridgeServer(string library)
         var request = "";
         for (int b; !request.EndsWith("\r\n\r\n"); request += (char)b)
             if ((b = stream.ReadByte()) < 0) return;
-        var key = Regex.Match(request, @"Sec-WebSocket-Key:\s*(\S+)", RegexOptions.IgnoreCase).Groups[1].Value;
-        using (var sha = SHA1.Create())
-            key = Convert.ToBase64String(sha.ComputeHash(Encoding.ASCII.GetBytes(key + "258EAFA5-E914-47DA-95CA-C5AB0DC85B11")));
+        var key = request.Split('\n').First(l => l.StartsWith("Sec-WebSocket-Key:")).Substring(18).Trim() + "258EAFA5-E914-47DA-95CA-C5AB0DC85B11";
+        using (var sha = SHA1.Create()) key = Convert.ToBase64String(sha.ComputeHash(Encoding.ASCII.GetBytes(key)));
         var reply = Encoding.ASCII.GetBytes($"HTTP/1.1 101 Switching Protocols\r\nUpgrade: websocket\r\nConnection: Upgrade\r\nSec-WebSocket-Accept: {key}\r\n\r\n");
         await stream.WriteAsync(reply, 0, reply.Length);
         using var socket = WebSocketProtocol.CreateFromStream(stream, true, null, TimeSpan.FromSeconds(30));
@@ -181,7 +176,7 @@ internal sealed class BridgeServer(string library)
     {
         listener?.Stop(); session?.Close();
         if (loop != null) await loop;
-        if (client != IntPtr.Zero) { deactivate!(client); close!(client); client = IntPtr.Zero; }
+        if (client != IntPtr.Zero) { Function<Call>("jack_deactivate")(client); Function<Call>("jack_client_close")(client); client = IntPtr.Zero; }
     }
 }
 
