@@ -93,7 +93,7 @@ internal sealed class BridgeServer(string library)
         var request = "";
         for (int b; !request.EndsWith("\r\n\r\n"); request += (char)b)
             if ((b = stream.ReadByte()) < 0) return;
-        var key = request.Split('\n').First(l => l.StartsWith("Sec-WebSocket-Key:")).Substring(18).Trim() + "258EAFA5-E914-47DA-95CA-C5AB0DC85B11";
+        var key = request.Split('\n').First(l => l.StartsWith("Sec-WebSocket-Key:", StringComparison.OrdinalIgnoreCase)).Substring(18).Trim() + "258EAFA5-E914-47DA-95CA-C5AB0DC85B11";
         using (var sha = SHA1.Create()) key = Convert.ToBase64String(sha.ComputeHash(Encoding.ASCII.GetBytes(key)));
         var reply = Encoding.ASCII.GetBytes($"HTTP/1.1 101 Switching Protocols\r\nUpgrade: websocket\r\nConnection: Upgrade\r\nSec-WebSocket-Accept: {key}\r\n\r\n");
         await stream.WriteAsync(reply, 0, reply.Length);
