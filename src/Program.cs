@@ -60,7 +60,8 @@ internal sealed class BridgeForm : Form
         // picture.
         using (var wordmark = typeof(BridgeForm).Assembly.GetManifestResourceStream("PhototonWordmark"))
             if (wordmark != null)
-                Controls.Add(new PictureBox { Image = new Bitmap(wordmark), SizeMode = PictureBoxSizeMode.Zoom, Location = new(24, 24), Size = new(210, 29) });
+                using (var loaded = new Bitmap(wordmark))
+                    Controls.Add(new PictureBox { Image = new Bitmap(loaded), SizeMode = PictureBoxSizeMode.Zoom, Location = new(24, 24), Size = new(210, 29) });
         AddLabel("™", 237, 24, Color.FromArgb(230, 230, 226)); AddLabel("BRIDGE", 24, 88, Fg);
         var version = new Label { Text = "V0.1 / AUDIO BRIDGE", ForeColor = Muted, BackColor = Bg, TextAlign = ContentAlignment.MiddleRight };
         version.SetBounds(232, 84, 224, 24); Controls.Add(version);
@@ -116,8 +117,7 @@ internal sealed class BridgeForm : Form
         by.SetBounds(24, 644, 432, 34); Controls.Add(by);
         timer.Tick += (_, _) =>
         {
-            if (server is null) return;
-            status.Text = server.Status; var value = server.Read();
+            if (server is not null) status.Text = server.Status; var value = server?.Read();
             // A meter shows the louder of its pair, so row 2 takes the larger of Peaks[4] and
             // Peaks[5]; when Read returns null every meter drops to zero.
             for (int i = 0; i < 8; ++i) meters[i].Level = value is null ? 0 : Math.Max(value.Peaks[i * 2], value.Peaks[i * 2 + 1]);
