@@ -108,7 +108,7 @@ internal sealed class BridgeForm : Form
             AddLabel(names[i], 36, 230 + i * 36, Fg);
             // Each row stands for a stereo pair of channels: row 0 shows 1/2, row 7 shows 15/16.
             AddLabel($"{i * 2 + 1}/{i * 2 + 2}", 180, 230 + i * 36);
-            meters[i] = new Meter { }; meters[i].SetBounds(252, 233 + i * 36, 192, 18); Controls.Add(meters[i]);
+            meters[i] = new Meter(); meters[i].SetBounds(252, 233 + i * 36, 192, 18); Controls.Add(meters[i]);
         }
         stats.SetBounds(24, 530, 432, 50); stats.ForeColor = Muted; Controls.Add(stats);
         Button("OPEN PHOTOTON™", 24, 590, 204).Click += (_, _) => Open("https://phototon.example/?bridge=1");
