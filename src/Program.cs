@@ -113,8 +113,8 @@ internal sealed class BridgeForm : Form
         stats.SetBounds(24, 530, 432, 50); stats.ForeColor = Muted; Controls.Add(stats);
         Button("OPEN PHOTOTON™", 24, 590, 204).Click += (_, _) => Open("https://phototon.example/?bridge=1");
         Button("SETUP GUIDE", 240, 590, 216).Click += (_, _) => Open(Path.Combine(AppContext.BaseDirectory, "WINDOWS-SETUP.html"));
-        var by = new Label { Text = "PHOTOTON™ BY PELDAVIK / © 2026 DRADEDEX LLC\nMADE IN CALIFORNIA / ALL RIGHTS RESERVED", ForeColor = Muted, BackColor = Bg, Font = new Font(family, 9) };
-        by.SetBounds(24, 644, 432, 34); Controls.Add(by);
+        var footer = new Label { Text = "PHOTOTON™ BY PELDAVIK / © 2026 DRADEDEX LLC\nMADE IN CALIFORNIA / ALL RIGHTS RESERVED", ForeColor = Muted, BackColor = Bg, Font = new Font(family, 9) };
+        footer.SetBounds(24, 644, 432, 34); Controls.Add(footer);
         timer.Tick += (_, _) =>
         {
             if (server is not null) status.Text = server.Status; var value = server?.Read();
