@@ -38,7 +38,7 @@ internal static class Program
 
 internal sealed class BridgeForm : Form
 {
-    static readonly Color Bg = Color.FromArgb(17, 17, 17), Fg = Color.FromArgb(200, 200, 196), Muted = Color.FromArgb(146, 146, 146);
+    internal static readonly Color Bg = Color.FromArgb(17, 17, 17), Fg = Color.FromArgb(200, 200, 196), Muted = Color.FromArgb(146, 146, 146);
     /// <summary>
     /// server is non-null only while a started bridge is running; quitting lets the closing handler
     /// tell its own second Close call apart from the user's.
@@ -164,7 +164,7 @@ internal sealed class BridgeForm : Form
     protected override void OnPaintBackground(PaintEventArgs e)
     {
         e.Graphics.Clear(Bg);
-        using var grid = new Pen(Color.FromArgb(33, 200, 200, 196));
+        using var grid = new Pen(Color.FromArgb(33, Fg));
         // Draws a faint dot every 12 pixels over the whole form, then the rack frame around the
         // meters, 288 pixels tall for eight rows, with a divider every 36 pixels.
         for (int y = 0; y < Height; y += 12) for (int x = 0; x < Width; x += 12) e.Graphics.DrawRectangle(grid, x, y, .5f, .5f);
@@ -184,5 +184,5 @@ internal sealed class Meter : Control
     public float Level { set { level = value; Invalidate(); } }
     float level;
     public Meter() => DoubleBuffered = true;
-    protected override void OnPaint(PaintEventArgs e) { e.Graphics.Clear(Color.FromArgb(36, 36, 36)); using var fill = new SolidBrush(Color.FromArgb(200, 200, 196)); e.Graphics.FillRectangle(fill, 0, 0, Width * Math.Min(Math.Max(level, 0), 1), Height); }
+    protected override void OnPaint(PaintEventArgs e) { e.Graphics.Clear(Color.FromArgb(36, 36, 36)); using var fill = new SolidBrush(BridgeForm.Fg); e.Graphics.FillRectangle(fill, 0, 0, Width * Math.Min(Math.Max(level, 0), 1), Height); }
 }
